@@ -1,8 +1,8 @@
 /*
  * Creates the services by hand in dependency order at startup, then hands them to the main view
- * model and window. The converter setup prompt is offered once, after the window first renders. On
- * exit, playback and the view model are disposed and settings saved, and any failure is ignored so
- * shutdown still completes.
+ * model and window, and the watch folder starts with the saved settings. The converter setup prompt
+ * is offered once, after the window first renders. On exit, playback, the watch folder and the view
+ * model are disposed and settings saved, and any failure is ignored so shutdown still completes.
  */
 using System.IO;
 using System.Windows;
@@ -14,6 +14,7 @@ namespace AudioFinish;
 public partial class App : System.Windows.Application
 {
     private MainViewModel? _mainViewModel;
+    private WatchFolderService? _watchFolder;
 
     /// <summary>
     /// Each service is assigned once in OnStartup. Before then the property is unset despite the
@@ -52,6 +53,8 @@ public partial class App : System.Windows.Application
         Playback = new PlaybackService();
         _mainViewModel = new MainViewModel(Settings, Localization, profiles, audio, compliance, processor, Filenames, Log);
         await _mainViewModel.InitializeAsync();
+        _watchFolder = new WatchFolderService(Log);
+        _watchFolder.Start(Settings.Current.WatchFolder, _mainViewModel.ProcessWatchedFileAsync);
 
         // Attached only after initialization, so a failure earlier in startup is not reported
         // through this handler.
@@ -100,6 +103,7 @@ public partial class App : System.Windows.Application
         try
         {
             Playback?.Dispose();
+            _watchFolder?.Dispose();
             _mainViewModel?.Dispose();
             // Blocks on the async save because OnExit cannot await.
             Settings?.SaveAsync().GetAwaiter().GetResult();

@@ -4,9 +4,11 @@
  * refresh the slider and time label. The timer and playback are stopped when the window closes.
  */
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using AudioFinish.Models;
+using AudioFinish.Services;
 using AudioFinish.ViewModels;
 using AudioFinish.Views;
 
@@ -65,6 +67,41 @@ public partial class MainWindow : Window
         // Saved only when the editor returns true; cancelling discards the copy.
         if (editor.ShowDialog() == true)
             await ViewModel.SaveProfileAsync(editor.ResultProfile);
+    }
+
+    private void ProfileDelete_Click(object sender, RoutedEventArgs e) => ViewModel.DeleteSelectedProfile();
+
+    private async void ProfileImport_Click(object sender, RoutedEventArgs e)
+    {
+        Microsoft.Win32.OpenFileDialog dialog = new() { Filter = "JSON|*.json" };
+        if (dialog.ShowDialog(this) != true)
+            return;
+        // A file that does not hold a valid profile is refused with the editor's message.
+        try { await ViewModel.ImportProfileAsync(dialog.FileName); }
+        catch (Exception ex) when (ex is InvalidDataException or System.Text.Json.JsonException)
+        {
+            MessageBox.Show(this, Services.Localization.Get("InvalidProfile"), Services.Localization.Get("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
+    private async void ProfileExport_Click(object sender, RoutedEventArgs e)
+    {
+        Microsoft.Win32.SaveFileDialog dialog = new() { Filter = "JSON|*.json", DefaultExt = ".json", FileName = ViewModel.SelectedProfile?.Name ?? string.Empty };
+        if (dialog.ShowDialog(this) == true)
+            await ViewModel.ExportSelectedProfileAsync(dialog.FileName);
+    }
+
+    /// <summary>
+    /// Writes the compliance report of the queue for the selected profile, as CSV or plain text by
+    /// the chosen extension.
+    /// </summary>
+    private async void ExportReport_Click(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.SelectedProfile is null)
+            return;
+        Microsoft.Win32.SaveFileDialog dialog = new() { Filter = "CSV|*.csv|Text|*.txt", DefaultExt = ".csv", FileName = "compliance-report" };
+        if (dialog.ShowDialog(this) == true)
+            await new ReportService().ExportAsync(ViewModel.Items, ViewModel.SelectedProfile, dialog.FileName);
     }
 
     private async void Settings_Click(object sender, RoutedEventArgs e)

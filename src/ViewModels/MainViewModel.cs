@@ -320,6 +320,27 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
+    /// The watch folder's processor: analyses a new file and finishes it with the watch folder's
+    /// profile into its output folder, the other processing settings as saved. True only when the
+    /// finished file was written; a missing profile answers false and a failure throws.
+    /// </summary>
+    public async Task<bool> ProcessWatchedFileAsync(string path)
+    {
+        var watch = _settings.Current.WatchFolder;
+        var profile = _profiles.LoadAll().FirstOrDefault(x => x.Id == watch.ProfileId);
+        if (profile is null) return false;
+        var processingSettings = _settings.Current.Processing.Copy();
+        if (!string.IsNullOrWhiteSpace(watch.OutputFolder))
+        {
+            processingSettings.OutputFolderMode = OutputFolderMode.Custom;
+            processingSettings.CustomOutputFolder = watch.OutputFolder;
+        }
+        var analysis = await _analysis.AnalyzeAsync(path);
+        var result = await _processing.ProcessAsync(analysis, profile, processingSettings, 1, null, CancellationToken.None);
+        return File.Exists(result.OutputPath);
+    }
+
+    /// <summary>
     /// Normalize runs before saving, and the change notifications for these four properties make
     /// bound controls show the normalized values. The logger's minimum level takes the saved
     /// setting right away.
@@ -451,9 +472,10 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
                     var progress = new Progress<double>(value =>
                     {
                         item.Progress = value * 100.0;
-                        // Once reported progress reaches 0.58, the item's status switches to
-                        // FinalCheck for the rest of the run.
-                        if (value >= 0.58) item.Status = QueueStatus.FinalCheck;
+                        // Once reported progress reaches 0.58, a processing item switches to
+                        // FinalCheck. Reports can arrive after the item has completed, so only
+                        // Processing is switched.
+                        if (value >= 0.58 && item.Status == QueueStatus.Processing) item.Status = QueueStatus.FinalCheck;
                     });
                     // completed + 1 is the 1-based position of this item in the batch, because
                     // completed counts the items already handled.

@@ -15,7 +15,7 @@ public partial class SettingsWindow : Window
 {
     private readonly MainViewModel _viewModel;
     public ApplicationSettings Settings => _viewModel.AppSettings;
-    public IReadOnlyList<int> Mp3Bitrates { get; } = new[] { 128, 192, 256, 320 };
+    public IReadOnlyList<int> Mp3Bitrates => ProcessingSettings.Mp3Bitrates;
     public IReadOnlyList<DisplayOption<OutputFolderMode>> OutputOptions { get; }
     public IReadOnlyList<DisplayOption<string>> LogLevels { get; }
 
