@@ -699,21 +699,24 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Streams the file through a 1 MiB buffer into a file that must not yet exist
-    /// (FileMode.CreateNew). If anything fails, it attempts to delete the destination, ignores any
-    /// error from that delete, and rethrows the original exception.
+    /// (FileMode.CreateNew). If anything fails after it created the destination, it attempts to
+    /// delete that partial file, ignores any error from that delete, and rethrows the original
+    /// exception; a file that already stood there is left alone.
     /// </summary>
     internal static async Task CopyFileAsync(string source, string destination)
     {
         const int bufferSize = 1024 * 1024;
+        var created = false;
         try
         {
             await using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize, useAsync: true);
             await using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, bufferSize, useAsync: true);
+            created = true;
             await input.CopyToAsync(output, bufferSize);
         }
         catch
         {
-            try { if (File.Exists(destination)) File.Delete(destination); } catch { }
+            try { if (created && File.Exists(destination)) File.Delete(destination); } catch { }
             throw;
         }
     }
