@@ -41,7 +41,13 @@ public sealed class FfmpegService
     {
         var file = OperatingSystem.IsWindows() ? tool + ".exe" : tool;
         var folder = _settings.Current.FfmpegPath;
-        var info = new ProcessStartInfo(string.IsNullOrWhiteSpace(folder) ? file : Path.Combine(folder, file))
+        return CreateStartInfoFor(string.IsNullOrWhiteSpace(folder) ? file : Path.Combine(folder, file), arguments);
+    }
+
+    /// <summary>Captured output and error, no shell and no window.</summary>
+    internal static ProcessStartInfo CreateStartInfoFor(string fileName, IEnumerable<string> arguments)
+    {
+        var info = new ProcessStartInfo(fileName)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,

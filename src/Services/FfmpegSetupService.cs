@@ -5,7 +5,6 @@
  * answers from there.
  */
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 
 namespace AudioFinish.Services;
@@ -78,16 +77,6 @@ public sealed class FfmpegSetupService
         }
     }
 
-    private static Task<FfmpegRunResult> RunWingetAsync(string[] arguments, CancellationToken cancellationToken)
-    {
-        var info = new ProcessStartInfo("winget")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true
-        };
-        foreach (var argument in arguments) info.ArgumentList.Add(argument);
-        return FfmpegService.RunProcessAsync(info, cancellationToken);
-    }
+    private static Task<FfmpegRunResult> RunWingetAsync(string[] arguments, CancellationToken cancellationToken) =>
+        FfmpegService.RunProcessAsync(FfmpegService.CreateStartInfoFor("winget", arguments), cancellationToken);
 }

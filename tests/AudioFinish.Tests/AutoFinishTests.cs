@@ -88,7 +88,7 @@ public sealed class AutoFinishTests
     {
         using var app = await TestApp.StartAsync("""{ "AutoAnalyzeOnImport": false }""");
         var vm = app.ViewModel;
-        await vm.AddPathsAsync([app.Tone("long.wav", 600)]);
+        await vm.AddPathsAsync([app.Tone("long.wav", 120)]);
 
         vm.AutoFinishCommand.Execute(null);
         await TestApp.WaitUntilAsync(() => vm.Items[0].Status == QueueStatus.Analyzing);
