@@ -15,11 +15,11 @@ public sealed class FilenameService
     private static readonly char[] InvalidNameCharacters = [.. Path.GetInvalidFileNameChars().Union("<>:\"/\\|?*")];
 
     public string CreateUniqueOutputPath(string source, DeliveryProfile profile, ProcessingSettings settings, OutputFormat format, int index) =>
-        Unique(Path.Combine(OutputFolder(source, settings), BuildName(settings.FileNamePattern, Path.GetFileName(source), profile, index) + Extension(format)), source, null);
+        CreateUniqueOutputPath(source, profile, settings, index, Extension(format));
 
     /// <summary>Keeps the source's container extension, since the video is stream-copied.</summary>
     public string CreateUniqueVideoOutputPath(string source, DeliveryProfile profile, ProcessingSettings settings, int index) =>
-        Unique(Path.Combine(OutputFolder(source, settings), BuildName(settings.FileNamePattern, Path.GetFileName(source), profile, index) + Path.GetExtension(source)), source, null);
+        CreateUniqueOutputPath(source, profile, settings, index, Path.GetExtension(source));
 
     public string CreateUniqueDeliveryCopyPath(string source, string desired, ISet<string>? reserved = null) =>
         Unique(Path.GetFullPath(desired), source, reserved);
@@ -27,6 +27,9 @@ public sealed class FilenameService
     /// <summary>The file name the pattern gives for a sample source, for the settings window.</summary>
     public string Preview(string pattern, string sourceName, DeliveryProfile profile, OutputFormat format, int index) =>
         BuildName(pattern, sourceName, profile, index) + Extension(format);
+
+    private static string CreateUniqueOutputPath(string source, DeliveryProfile profile, ProcessingSettings settings, int index, string extension) =>
+        Unique(Path.Combine(OutputFolder(source, settings), BuildName(settings.FileNamePattern, Path.GetFileName(source), profile, index) + extension), source, null);
 
     private static string Extension(OutputFormat format) => format == OutputFormat.Mp3 ? ".mp3" : ".wav";
 
