@@ -122,11 +122,18 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
         {
             // Stores the language that Localization reports after SetLanguage, not the raw value.
             // It then relabels all option lists and re-evaluates, so rule and status text appear
-            // in the new language.
-            if (!Set(ref _languageCode, value)) return;
+            // in the new language. A null, such as the language box hands back while
+            // RebuildLocalizedOptions clears its list, is ignored; the rebuilt lists' boxes are
+            // then told their choices again.
+            if (value is null || !Set(ref _languageCode, value)) return;
             Localization.SetLanguage(value);
             _settings.Current.Language = Localization.CurrentLanguage;
             RebuildLocalizedOptions();
+            OnPropertyChanged(nameof(LanguageCode));
+            OnPropertyChanged(nameof(NoiseReduction));
+            OnPropertyChanged(nameof(Compression));
+            OnPropertyChanged(nameof(SilenceMode));
+            OnPropertyChanged(nameof(ChannelMode));
             ReevaluateAll();
             _ = _settings.SaveAsync();
         }

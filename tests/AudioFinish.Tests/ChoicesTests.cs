@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Text.Json;
 using AudioFinish.Models;
 using AudioFinish.Services;
@@ -67,7 +68,7 @@ public sealed class ChoicesTests
     }
 
     [Fact]
-    public async Task Language_ShowsRuleErrorAndStatusTextsInJapaneseAndSavesIt()
+    public async Task Language_ChosenInTheBoxShowsRuleErrorAndStatusTextsInJapaneseAndSavesIt()
     {
         using var app = await TestApp.StartAsync("""{ "AutoAnalyzeOnImport": false }""");
         var vm = app.ViewModel;
@@ -76,8 +77,15 @@ public sealed class ChoicesTests
         await vm.AddPathsAsync([app.Tone("voice.wav", 2), broken]);
         await app.RunAsync(vm.AutoFinishCommand);
 
+        // As the window's language box does: a reset of its list hands the binding a null.
+        vm.LanguageOptions.CollectionChanged += (_, e) => { if (e.Action == NotifyCollectionChangedAction.Reset) vm.LanguageCode = null!; };
+        var announced = new List<string?>();
+        vm.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
+
         vm.LanguageCode = "ja-JP";
 
+        Assert.Equal(("ja-JP", "ja-JP"), (vm.LanguageCode, app.Localization.CurrentLanguage));
+        Assert.Subset(announced.ToHashSet(), new HashSet<string?> { "LanguageCode", "NoiseReduction", "Compression", "SilenceMode", "ChannelMode" });
         Assert.Equal("オフ", vm.NoiseOptions[0].DisplayName);
         Assert.Equal("地上波放送 -24 LUFS", vm.ProfileOptions[2].DisplayName);
         Assert.Contains(vm.RuleRows, x => x.Rule == "統合ラウドネス" && x.Status == "合格");
