@@ -132,13 +132,20 @@ public partial class App : System.Windows.Application
             {
                 // Removes files not written for over a day; e.g. one last written 30 hours ago
                 // goes, while one written 20 hours ago stays.
-                if (File.GetLastWriteTimeUtc(file) < DateTime.UtcNow.AddDays(-1))
-                    File.Delete(file);
+                try
+                {
+                    if (File.GetLastWriteTimeUtc(file) < DateTime.UtcNow.AddDays(-1))
+                        File.Delete(file);
+                }
+                catch
+                {
+                    // A stale file held by another process is skipped; the others are still removed.
+                }
             }
         }
         catch
         {
-            // Startup continues even if a stale file is held by another process.
+            // Startup continues even if the temporary folder cannot be read.
         }
     }
 }

@@ -58,8 +58,8 @@ public sealed class WatchFolderService:IDisposable
             if(_state.Contains(path))return;
             _log.Info("Watch file stable: "+path);
             // When the processor returns false, the file stays unrecorded and a later event for it
-            // can retry.
-            if(_processor is not null&&await _processor(path))await _state.MarkProcessedAsync(path,token);
+            // can retry. A finished file is recorded even if the watch stops meanwhile.
+            if(_processor is not null&&await _processor(path))await _state.MarkProcessedAsync(path);
         }catch(OperationCanceledException)
         {
             // WatchFolderService can be stopped/disposed while a stable-file wait is in progress.
@@ -71,7 +71,8 @@ public sealed class WatchFolderService:IDisposable
             _log.Error("Watch Folder processing failed: "+path,exception);
         }finally
         {
-            if(entered)_gate.Release();
+            // A task still running the processor when the service is disposed finds the gate gone.
+            if(entered)try{_gate.Release();}catch(ObjectDisposedException){}
         }
     }
     /// <summary>
@@ -107,7 +108,8 @@ public sealed class WatchFolderService:IDisposable
     public void Dispose()
     {
         Stop();
-        // The gate is disposed only after Stop has cancelled pending waits.
+        // The gate is disposed only after Stop has cancelled pending waits; a processor already
+        // running is not waited for.
         _gate.Dispose();
     }
 }

@@ -43,8 +43,13 @@ public partial class FfmpegSetupWindow : Window
         SetupStatus.Text = _app.Localization.Get("FfmpegInstalling");
         SetupStatus.Foreground = System.Windows.Media.Brushes.DarkSlateGray;
         _setupCancellation = new CancellationTokenSource();
-        // Reported values are multiplied by 100 for the bar; e.g. 0.42 shows as 42.
-        Progress<double> progress = new(value => SetupProgress.Value = value * 100);
+        // Reported values are multiplied by 100 for the bar; e.g. 0.42 shows as 42. The bar stays
+        // indeterminate only until the first report.
+        Progress<double> progress = new(value =>
+        {
+            SetupProgress.IsIndeterminate = false;
+            SetupProgress.Value = value * 100;
+        });
         FfmpegSetupResult result = await _app.FfmpegSetup.InstallAsync(progress, _setupCancellation.Token);
         _setupCancellation.Dispose();
         // Cleared so a later Cancel or close finds no source once the install has ended.
