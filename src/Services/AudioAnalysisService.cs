@@ -123,7 +123,7 @@ public sealed partial class AudioAnalysisService
         result.IntegratedLufs = IntegratedRegex().Matches(stderr).Select(m => ParseMetric(m.Groups[1].Value)).LastOrDefault(v => v.HasValue);
         result.TruePeakDbtp = TruePeakRegex().Matches(stderr).Select(m => ParseMetric(m.Groups[1].Value)).LastOrDefault(v => v.HasValue);
 
-        var starts = new List<(double Start, double End)>();
+        var spans = new List<(double Start, double End)>();
         double? start = null;
         // Events pair up in order. A start opens a span, and the next end closes it, clamped to
         // the duration. An end with no open start is ignored, and a second start replaces an open
@@ -134,22 +134,22 @@ public sealed partial class AudioAnalysisService
             if (m.Groups[1].Value == "start") start = Math.Max(0, value);
             else if (start.HasValue)
             {
-                starts.Add((start.Value, Math.Min(result.Duration.TotalSeconds, value)));
+                spans.Add((start.Value, Math.Min(result.Duration.TotalSeconds, value)));
                 start = null;
             }
         }
-        if (start.HasValue) starts.Add((start.Value, result.Duration.TotalSeconds));
+        if (start.HasValue) spans.Add((start.Value, result.Duration.TotalSeconds));
 
-        foreach (var s in starts)
+        foreach (var span in spans)
         {
-            double d = Math.Max(0, s.End - s.Start);
+            double d = Math.Max(0, span.End - span.Start);
             // Spans within 0.05 s of an edge count as leading or trailing. For example, in a 10 s
             // file, 0–1.2 gives 1.2 s of leading silence, 9.5–10 gives 0.5 s of trailing silence,
             // and 4–6 is a 2 s internal silence. A span touching both edges counts as both.
-            bool leading = s.Start <= 0.05;
-            bool trailing = s.End >= result.Duration.TotalSeconds - 0.05;
-            if (leading) result.LeadingSilenceSeconds = Math.Max(result.LeadingSilenceSeconds, s.End);
-            if (trailing) result.TrailingSilenceSeconds = Math.Max(result.TrailingSilenceSeconds, result.Duration.TotalSeconds - s.Start);
+            bool leading = span.Start <= 0.05;
+            bool trailing = span.End >= result.Duration.TotalSeconds - 0.05;
+            if (leading) result.LeadingSilenceSeconds = Math.Max(result.LeadingSilenceSeconds, span.End);
+            if (trailing) result.TrailingSilenceSeconds = Math.Max(result.TrailingSilenceSeconds, result.Duration.TotalSeconds - span.Start);
             if (!leading && !trailing) result.LongestInternalSilenceSeconds = Math.Max(result.LongestInternalSilenceSeconds, d);
         }
     }

@@ -73,27 +73,27 @@ public sealed partial class AudioProcessingService
             _log.Info($"Processing started: {before.FilePath} -> {output}");
             progress?.Report(.05);
 
-            string inputs;
+            string filterChain;
             if (settings.NormalizeLoudness)
             {
                 // The measuring pass runs the same pre-filters ahead of loudnorm, so the values it
                 // measures describe the signal the second pass will actually receive. The null
                 // muxer means nothing is written.
-                var prefix = JoinFilters(preFilters, LoudnormFirstPass(profile));
-                var measurement = await _ffmpeg.RunAsync("ffmpeg", ["-hide_banner", "-nostats", "-i", before.FilePath, "-map", "0:a:0", "-af", prefix, "-f", "null", "-"], cancellationToken, true);
+                var measurementChain = JoinFilters(preFilters, LoudnormFirstPass(profile));
+                var measurement = await _ffmpeg.RunAsync("ffmpeg", ["-hide_banner", "-nostats", "-i", before.FilePath, "-map", "0:a:0", "-af", measurementChain, "-f", "null", "-"], cancellationToken, true);
                 // FFmpeg writes its log, including loudnorm's JSON block, to standard error, so
                 // the measurement is parsed from there.
                 var m = ParseLoudnormJson(measurement.StandardError);
-                inputs = JoinFilters(preFilters, LoudnormSecondPass(profile, m));
+                filterChain = JoinFilters(preFilters, LoudnormSecondPass(profile, m));
                 // After holds only the target here; AddActualOutputActions later replaces it with
                 // the measured output loudness.
                 actions.Add(new ProcessingAction { Key = "Rule_IntegratedLoudness", Before = FormatMetric(before.IntegratedLufs, "LUFS"), After = $"{profile.TargetLufs:0.0} LUFS target" });
             }
             else
             {
-                // The chain always ends with aformat, so inputs is never empty on this branch
+                // The chain always ends with aformat, so filterChain is never empty on this branch
                 // either.
-                inputs = string.Join(',', preFilters);
+                filterChain = string.Join(',', preFilters);
             }
             progress?.Report(.30);
 
@@ -104,7 +104,7 @@ public sealed partial class AudioProcessingService
                 "-hide_banner", "-nostats", "-n", "-i", before.FilePath,
                 "-map", "0:a:0", "-vn", "-sn", "-dn", "-map_metadata", "-1"
             };
-            if (!string.IsNullOrWhiteSpace(inputs)) args.AddRange(["-af", inputs]);
+            if (!string.IsNullOrWhiteSpace(filterChain)) args.AddRange(["-af", filterChain]);
             args.AddRange(["-ar", profile.SampleRate.ToString(CultureInfo.InvariantCulture), "-ac", targetChannels.ToString(CultureInfo.InvariantCulture)]);
             // Any bit depth other than 16 falls through to 24-bit PCM. A profile asking for 32
             // bits would get 24-bit output.
@@ -186,20 +186,20 @@ public sealed partial class AudioProcessingService
         _log.Info($"Video processing started: {before.FilePath} -> {output}; video=stream-copy");
         progress?.Report(.05);
 
-        string inputs;
+        string filterChain;
         if (settings.NormalizeLoudness)
         {
             // The measuring pass writes nothing to the output path, which is why the try block
             // here begins only at the encode.
-            var prefix = JoinFilters(preFilters, LoudnormFirstPass(profile));
+            var measurementChain = JoinFilters(preFilters, LoudnormFirstPass(profile));
             var measurement = await _ffmpeg.RunAsync(
                 "ffmpeg",
-                ["-hide_banner", "-nostats", "-i", before.FilePath, "-map", "0:a:0", "-af", prefix, "-f", "null", "-"],
+                ["-hide_banner", "-nostats", "-i", before.FilePath, "-map", "0:a:0", "-af", measurementChain, "-f", "null", "-"],
                 cancellationToken,
                 true);
 
             var m = ParseLoudnormJson(measurement.StandardError);
-            inputs = JoinFilters(preFilters, LoudnormSecondPass(profile, m));
+            filterChain = JoinFilters(preFilters, LoudnormSecondPass(profile, m));
             actions.Add(new ProcessingAction
             {
                 Key = "Rule_IntegratedLoudness",
@@ -209,7 +209,7 @@ public sealed partial class AudioProcessingService
         }
         else
         {
-            inputs = string.Join(',', preFilters);
+            filterChain = string.Join(',', preFilters);
         }
 
         progress?.Report(.30);
@@ -225,8 +225,8 @@ public sealed partial class AudioProcessingService
 
         // The filter chain applies only to the first audio stream; any further audio streams stay
         // stream-copied.
-        if (!string.IsNullOrWhiteSpace(inputs))
-            args.AddRange(["-filter:a:0", inputs]);
+        if (!string.IsNullOrWhiteSpace(filterChain))
+            args.AddRange(["-filter:a:0", filterChain]);
 
         args.AddRange(
         [
@@ -411,20 +411,20 @@ public sealed partial class AudioProcessingService
         var avDelta = before.AvOffsetSeconds is not null && after.AvOffsetSeconds is not null
             ? (after.AvOffsetSeconds.Value - before.AvOffsetSeconds.Value) * 1000.0
             : 0.0;
-        var videoDuration = before.VideoDuration is not null && after.VideoDuration is not null
+        var videoDelta = before.VideoDuration is not null && after.VideoDuration is not null
             ? (after.VideoDuration.Value - before.VideoDuration.Value).TotalMilliseconds
             : 0.0;
 
         const double maximumDeltaMs = 100.0;
         if (Math.Abs(audioDelta) > maximumDeltaMs ||
             Math.Abs(avDelta) > maximumDeltaMs ||
-            Math.Abs(videoDuration) > maximumDeltaMs)
+            Math.Abs(videoDelta) > maximumDeltaMs)
         {
             throw new VideoSyncException(
                 $"Video sync verification failed. " +
                 $"Audio duration delta={audioDelta:0.###} ms, " +
                 $"A/V offset delta={avDelta:0.###} ms, " +
-                $"video duration delta={videoDuration:0.###} ms.");
+                $"video duration delta={videoDelta:0.###} ms.");
         }
 
         return (audioDelta, avDelta);

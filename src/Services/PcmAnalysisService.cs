@@ -79,7 +79,7 @@ public sealed class PcmAnalysisService
         var right2 = 0.0;
         var lr = 0.0;
         var stereoPairs = 0L;
-        var frames = 0L;
+        var samples = 0L;
         var lowSamples = 0L;
         var fullScaleSamples = 0L;
         var repeatedTransients = 0L;
@@ -111,9 +111,10 @@ public sealed class PcmAnalysisService
                     if (!float.IsFinite(sample))
                         sample = 0f;
 
-                    // frames advances once per sample, so with 2 channels samples alternate
-                    // 0,1,0,1 and the totals divided by frames later are per-sample averages.
-                    var channel = (int)(frames % channels);
+                    // samples advances once per sample, so with 2 channels the channel index
+                    // alternates 0,1,0,1 and the totals divided by samples later are per-sample
+                    // averages.
+                    var channel = (int)(samples % channels);
                     var abs = Math.Abs((double)sample);
                     sum[channel] += sample;
                     squared[channel] += sample * sample;
@@ -160,7 +161,7 @@ public sealed class PcmAnalysisService
                         stereoPairs++;
                     }
 
-                    frames++;
+                    samples++;
                 }
 
                 remainder = available - usable;
@@ -171,7 +172,7 @@ public sealed class PcmAnalysisService
                 // 1.0 is reported only after results are written.
                 var total = result.Duration.TotalSeconds * Math.Max(1, result.SampleRate) * channels;
                 if (total > 0)
-                    progress?.Report(Math.Min(0.98, frames / total));
+                    progress?.Report(Math.Min(0.98, samples / total));
             }
 
             await process.WaitForExitAsync(cancellationToken);
@@ -185,21 +186,21 @@ public sealed class PcmAnalysisService
         }
 
         // If nothing was decoded, result is left untouched and no final progress is reported.
-        if (frames == 0)
+        if (samples == 0)
             return;
 
         var totalSum = sum.Sum();
         var totalSquared = squared.Sum();
-        result.DcOffset = totalSum / frames;
+        result.DcOffset = totalSum / samples;
         result.SamplePeakDbfs = ToDb(peak);
-        result.RmsDbfs = ToDb(Math.Sqrt(totalSquared / frames));
+        result.RmsDbfs = ToDb(Math.Sqrt(totalSquared / samples));
         result.FullScaleSampleCount = fullScaleSamples;
         result.LongestFullScaleRun = longestRun;
         // Three or more full-scale samples in a row on one channel mean clipping is detected;
         // three or more scattered ones only mean it is suspected.
         result.ClippingDetected = longestRun >= 3;
         result.ClippingSuspected = !result.ClippingDetected && fullScaleSamples >= 3;
-        result.MostlySilent = (double)lowSamples / frames >= 0.95;
+        result.MostlySilent = (double)lowSamples / samples >= 0.95;
         // Between 1 and 20 large jumps in a file that is not mostly silent, with peak at least 0.8
         // and overall RMS below -35 dBFS, flag a suspicious transient.
         result.SuspiciousTransient =

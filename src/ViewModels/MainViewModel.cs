@@ -40,7 +40,7 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
     private string _statusMessageKey = "ReadyMessage";
     private object[] _statusMessageArguments = Array.Empty<object>();
     private AudioFileItem? _selectedItem;
-    private ProfileOption? _selectedProfile;
+    private ProfileOption? _selectedProfileOption;
     private bool _isBusy;
     private bool _welcomeVisible;
     private string _languageCode = "en-US";
@@ -74,13 +74,13 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
 
     public ProfileOption? SelectedProfileOption
     {
-        get => _selectedProfile;
+        get => _selectedProfileOption;
         set
         {
             // A null selection, such as while ReloadProfiles clears the list, skips saving and
             // re-evaluation. Otherwise the choice becomes the saved default and every evaluated
             // item is re-checked against it. The save is started without being awaited.
-            if (!Set(ref _selectedProfile, value) || value is null) return;
+            if (!Set(ref _selectedProfileOption, value) || value is null) return;
             _settings.Current.DefaultProfileId = value.Profile.Id;
             ReevaluateAll();
             _ = _settings.SaveAsync();
