@@ -69,7 +69,6 @@ public sealed partial class AudioProcessingService
             // Besides returning the filter strings, this appends one action per enabled stage to
             // actions.
             var preFilters = BuildPreFilters(before, profile, settings, targetChannels, actions);
-            var targetRate = profile.SampleRate;
             _log.Info($"Processing started: {before.FilePath} -> {output}");
             progress?.Report(.05);
 
