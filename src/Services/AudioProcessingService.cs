@@ -325,7 +325,7 @@ public sealed partial class AudioProcessingService
         }
         // Correction starts at an absolute offset of 0.005. The shift is the negated offset
         // clamped to ±0.25, so an offset of 0.01 gives a shift of -0.01.
-        if (settings.CorrectDcOffset && Math.Abs(before.DcOffset) >= .005)
+        if (settings.CorrectDcOffset && Math.Abs(before.DcOffset) >= ComplianceService.DcOffsetWarning)
         {
             filters.Add("dcshift=shift=" + F(Math.Clamp(-before.DcOffset, -.25, .25)) + ":limitergain=0.98");
             actions.Add(new ProcessingAction { Key = "Rule_DcOffset", Before = before.DcOffset.ToString("0.000000"), After = "0 target" });

@@ -13,7 +13,7 @@ namespace AudioFinish.Services;
 public sealed class ComplianceService
 {
     /// <summary>The absolute DC offset from which processing starts correcting.</summary>
-    private const double DcOffsetWarning = 0.005;
+    internal const double DcOffsetWarning = 0.005;
 
     public ComplianceResult Evaluate(AudioAnalysisResult analysis, DeliveryProfile profile)
     {
