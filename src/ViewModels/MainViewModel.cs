@@ -870,8 +870,8 @@ public sealed class MainViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Pass maps to Completed and Fail to CompletedNonCompliant. Any other status, including
-    /// NotChecked, maps to Failed.
+    /// Pass maps to Completed, Warning to Warning and Fail to CompletedNonCompliant. Any other
+    /// status, including NotChecked, maps to Failed.
     /// </summary>
     private static QueueStatus CompletionStatus(ComplianceStatus status) => status switch
     {
